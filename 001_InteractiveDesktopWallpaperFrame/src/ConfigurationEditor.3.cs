@@ -79,6 +79,7 @@ namespace InteractiveDesktopWallpaperFramework
                     MaxFrameSkipNumeric = tabControl.TabPages[1].Controls.Find("MaxFrameSkipNumeric", true)[0] as NumericUpDown,
                     RedrawThresholdNumeric = tabControl.TabPages[1].Controls.Find("RedrawThresholdNumeric", true)[0] as NumericUpDown,
                     InactivityThresholdNumeric = tabControl.TabPages[1].Controls.Find("InactivityThresholdNumeric", true)[0] as NumericUpDown,
+                    IdleFPSNumeric = tabControl.TabPages[1].Controls.Find("IdleFPSNumeric", true)[0] as NumericUpDown,
 
                     // Advanced tab
                     EnableMouseEventsCheckBox = tabControl.TabPages[4].Controls.Find("EnableMouseEventsCheckBox", true)[0] as CheckBox,

@@ -76,6 +76,8 @@ namespace InteractiveDesktopWallpaperFramework
                         controls.RedrawThresholdNumeric.Value = (decimal)(double)currentConfig.redrawThreshold;
                     if (currentConfig.inactivityThreshold != null)
                         controls.InactivityThresholdNumeric.Value = (decimal)(double)currentConfig.inactivityThreshold;
+                    if (currentConfig.idleFPS != null)
+                        controls.IdleFPSNumeric.Value = (decimal)(double)currentConfig.idleFPS;
                     if (currentConfig.enableClickThrough != null)
                         controls.EnableClickThroughCheckBox.Checked = (bool)currentConfig.enableClickThrough;
                     if (currentConfig.enableWindowDetection != null)

@@ -34,6 +34,7 @@ namespace InteractiveDesktopWallpaperFramework
                 await UpdateConfigValue("maxFrameSkip", (int)controls.MaxFrameSkipNumeric.Value);
                 await UpdateConfigValue("redrawThreshold", (double)controls.RedrawThresholdNumeric.Value);
                 await UpdateConfigValue("inactivityThreshold", (int)controls.InactivityThresholdNumeric.Value);
+                await UpdateConfigValue("idleFPS", (int)controls.IdleFPSNumeric.Value);
                 // Colours are saved as the label text exactly as displayed, with no parsing or
                 // checking here.
                 await UpdateConfigValue("dotFirstColor", controls.DotFirstColorValueLabel.Text);

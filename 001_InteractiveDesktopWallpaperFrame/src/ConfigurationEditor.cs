@@ -16,7 +16,7 @@ namespace InteractiveDesktopWallpaperFramework
     public partial class ConfigurationEditor : Form
     {
         private readonly InteractiveWallpaper wallpaper;
-        private object currentConfig;
+        private dynamic currentConfig;
         private bool hasUnsavedChanges = false;
         private Timer autoSaveTimer;
         
@@ -95,7 +95,7 @@ namespace InteractiveDesktopWallpaperFramework
         
         /// <summary>
         /// Runs on the UI thread because this is a Windows Forms timer. The flag is cleared only
-        /// after SaveConfiguration completes without throwing; on failure it stays true, so the
+        /// after SaveAllChanges completes without throwing; on failure it stays true, so the
         /// next tick, 5 seconds later, tries again.
         /// </summary>
         private async void AutoSaveTimer_Tick(object sender, EventArgs e)
@@ -105,7 +105,7 @@ namespace InteractiveDesktopWallpaperFramework
             {
                 try
                 {
-                    await SaveConfiguration();
+                    await SaveAllChanges();
                     hasUnsavedChanges = false;
                     UpdateStatus("Auto-saved", InfoColor);
                 }
@@ -456,13 +456,13 @@ namespace InteractiveDesktopWallpaperFramework
         private void SetupEnhancedEventHandlers(Button applyButton, Button reloadButton, Button resetButton, 
             Button devToolsButton, Button exitButton, Button closeButton)
         {
-            // The pending flag is cleared only if SaveConfiguration does not throw. On error it
+            // The pending flag is cleared only if SaveAllChanges does not throw. On error it
             // stays set, so auto-save keeps retrying.
             applyButton.Click += async (s, e) => {
                 try
                 {
                     UpdateStatus("Applying changes...", InfoColor);
-                    await SaveConfiguration();
+                    await SaveAllChanges();
                     hasUnsavedChanges = false;
                 }
                 catch (Exception ex)
@@ -591,8 +591,13 @@ namespace InteractiveDesktopWallpaperFramework
             inactivityThresholdNumeric.ValueChanged += (s, e) => MarkAsChanged();
             inactivityThresholdGroup.Controls.Add(inactivityThresholdNumeric);
             
+            var idleFPSGroup = CreateEnhancedGroupBox("Idle FPS", "Frames per second after the inactivity threshold", new Point(20, 380), new Size(450, 100));
+            var idleFPSNumeric = CreateEnhancedNumericUpDown(new Point(20, 40), new Size(120, 25), 1, 60, 10, "IdleFPSNumeric");
+            idleFPSNumeric.ValueChanged += (s, e) => MarkAsChanged();
+            idleFPSGroup.Controls.Add(idleFPSNumeric);
+            
             tab.Controls.AddRange(new Control[] { maxFPSGroup, cpuOnlyModeGroup, dwmOptimizationGroup, 
-                maxFrameSkipGroup, redrawThresholdGroup, inactivityThresholdGroup });
+                maxFrameSkipGroup, redrawThresholdGroup, inactivityThresholdGroup, idleFPSGroup });
             return tab;
         }
         
