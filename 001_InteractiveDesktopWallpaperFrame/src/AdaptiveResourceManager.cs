@@ -64,7 +64,7 @@ namespace InteractiveDesktopWallpaperFramework
 
         /// <summary>
         /// All four settings come from one load sample, so they always belong to the same tier.
-        /// Effects turn off at loads of 0.5 and above.
+        /// Effects turn off at loads above 0.5, where the tiers without effects begin.
         /// </summary>
         public PerformanceProfile GetAdaptiveProfile()
         {
@@ -74,7 +74,7 @@ namespace InteractiveDesktopWallpaperFramework
             {
                 DotCount = CalculateOptimalDotCount(systemLoad),
                 UpdateInterval = CalculateOptimalUpdateInterval(systemLoad),
-                EnableEffects = systemLoad < MEDIUM_LOAD_THRESHOLD,
+                EnableEffects = systemLoad <= MEDIUM_LOAD_THRESHOLD,
                 TargetFPS = CalculateOptimalFPS(systemLoad)
             };
         }
