@@ -58,10 +58,10 @@ internal static class Program
 
         var runner = new UpdateRunner(options, status);
         ExitCode result;
-        // The sleep block is held only for committed Update, Locale and Redo runs. Check mode and
+        // The sleep block is held only for committed Auto, Recovery and Force runs. Check mode and
         // dry runs never hold it.
         bool holdSleepBlock = options.Commit &&
-                              options.Mode is UpdaterMode.Update or UpdaterMode.Locale or UpdaterMode.Redo;
+                              options.Mode is UpdaterMode.Auto or UpdaterMode.Recovery or UpdaterMode.Force;
         try
         {
             if (holdSleepBlock)

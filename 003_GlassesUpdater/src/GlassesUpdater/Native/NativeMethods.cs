@@ -236,4 +236,6 @@ public enum GlassType
     GLASS_GLORY_UBOOT = 76,
     GLASS_GLORY_KERNEL = 77,
     GLASS_GLORY = 78,
+    // Named by SelfTest's cases; numbered where its family's six-value block puts the KERNEL state.
+    GLASS_VIDDA_KERNEL = 83,
 }

@@ -107,7 +107,7 @@ public sealed class UpdateRunner
 
         var glass = ota.GetCurrentGlass();
         Log.Info($"GetCurrentGlass = {glass} (int {(int)glass})");
-        if (glass == GlassType.None)
+        if (glass == GlassType.GLASS_NONE)
         {
             Log.Warn("No glasses connected.");
             // The probe file is still written when no glasses are connected, with Connected false
@@ -157,7 +157,7 @@ public sealed class UpdateRunner
             GlassTypeValue: (int)glass,
             Model: GlassModel.ToModel(glass),
             Family: GlassTypeHelper.ToFamily(glass),
-            Connected: glass != GlassType.None,
+            Connected: glass != GlassType.GLASS_NONE,
             IsBootloader: GlassTypeHelper.IsBootloader(glass),
             Sku: sku,
             Ok: check.Ok,
@@ -188,7 +188,7 @@ public sealed class UpdateRunner
         var glass = ota.GetCurrentGlass();
         Log.Info($"GetCurrentGlass = {glass} (int {(int)glass})");
 
-        if (glass == GlassType.None)
+        if (glass == GlassType.GLASS_NONE)
         {
             Log.Error("No glasses connected - cannot update.");
             return ExitCode.NoDevice;
