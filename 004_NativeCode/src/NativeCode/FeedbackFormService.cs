@@ -14,7 +14,7 @@ using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using Backend;
-using Backend.SpaceOsAuthentication;
+using static Backend.SpaceOsAuthentication;
 using log4net;
 using NativeServices;
 
@@ -29,7 +29,11 @@ namespace NativeCode
     {
         private static readonly ILog _log = LogManager.GetLogger("WinSystemUI");
 
-        private AuthClient authClient = new AuthClient();
+        private AuthClient authClient = new AuthClient(new AuthClientConfig
+        {
+            CustomProtocolScheme = SpaceOsLoginService.customProtocolScheme,
+            BackendConfig = BackendClient.GetBackendConfig()
+        });
 
         private const string AttachementFileNameConstString = "jalrira_log.zip";
 
@@ -899,7 +903,7 @@ namespace NativeCode
                     {
                         try
                         {
-                            string relativePath = Path.GetRelativePath(tempDirectory, sourceFile);
+                            string relativePath = sourceFile.Substring(tempDirectory.Length + 1);
                             archive.CreateEntryFromFile(sourceFile, relativePath);
                             allFilesCopied = true;
                         }
@@ -1024,7 +1028,7 @@ namespace NativeCode
                 var tempFilePath = Path.Combine(tempDir, $"{tempFileName}{fileExtension}");
 
                 // Save the file
-                await File.WriteAllBytesAsync(tempFilePath, imageBytes);
+                await Task.Run(() => File.WriteAllBytes(tempFilePath, imageBytes));
 
                 _log.Info($"Image saved to temp file: {tempFilePath}");
                 return tempFilePath;

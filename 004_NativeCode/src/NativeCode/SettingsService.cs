@@ -2,7 +2,6 @@ using Backend;
 using log4net;
 using Microsoft.Win32;
 using NativeServices;
-using NativeServices.AudioDevices;
 
 namespace NativeCode;
 

@@ -5,11 +5,10 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Backend;
-using Backend.SpaceOsAuthentication;
+using static Backend.SpaceOsAuthentication;
 using log4net;
 using Microsoft.Win32;
 using NativeServices;
-using NativeServices.AudioDevices;
 using NativeServices.Communication;
 
 namespace NativeCode;
@@ -86,7 +85,7 @@ public class SpaceOsLoginService : NativeServices.ISpaceOsLoginService
             {
                 // A max of one instance means a second server with this name cannot be created
                 // while this one exists, hence the running flag.
-                using var server = new NamedPipeServerStream(ArgsPipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
+                using var server = new NamedPipeServerStream(ArgsPipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 while (_shouldListenToMyself)
                 {
                     // Blocks a thread-pool thread until the forwarding instance connects.
@@ -232,7 +231,7 @@ public class SpaceOsLoginService : NativeServices.ISpaceOsLoginService
             // Disposes the response on every return path inside this block.
             using (response)
             {
-                if (response.StatusCode == HttpStatusCode.TooManyRequests)
+                if (response.StatusCode == (HttpStatusCode)429)
                 {
                     LogRetryAfter(response);
                     NotifyRegistrationFailure("rate-limited");
@@ -273,7 +272,7 @@ public class SpaceOsLoginService : NativeServices.ISpaceOsLoginService
                 // store leaves the mode unchanged. The bearer token has already been cleared at
                 // this point.
                 var storeError = Licensing.VerifyAndStore(parsed.License, parsed.UserId);
-                if (storeError != Licensing.LicensingError.OK)
+                if (storeError != Licensing.LicensingError.None)
                 {
                     _log.Error($"Failed to verify/store license from registerWithToken: {storeError}");
                     NotifyRegistrationFailure("server");
@@ -378,7 +377,7 @@ public class SpaceOsLoginService : NativeServices.ISpaceOsLoginService
         if (BackendClient.GetAuthMode() == "license")
         {
             var (license, licErr) = await Licensing.GetStoredLicense();
-            if (licErr == Licensing.LicensingError.OK && license != null)
+            if (licErr == Licensing.LicensingError.None && license != null)
             {
                 _log.Debug("Stored license is valid");
                 return true;
@@ -387,7 +386,7 @@ public class SpaceOsLoginService : NativeServices.ISpaceOsLoginService
             return false;
         }
 
-        if (!await authClient.HasValidAccessToken(accessTokenLifetimeMarginSeconds: 60))
+        if (!await authClient.HasValidAccessToken(minValidityPeriodSec: 60))
         {
             _log.Error("Failed to get access token");
             return false;
@@ -464,7 +463,7 @@ public class SpaceOsLoginService : NativeServices.ISpaceOsLoginService
             {
                 // 429 short-circuits everything else — if the backend is defending itself the
                 // user needs to know to wait, not that something is wrong with their input.
-                if (response.StatusCode == HttpStatusCode.TooManyRequests)
+                if (response.StatusCode == (HttpStatusCode)429)
                 {
                     LogRetryAfter(response);
                     return "rate-limited";
@@ -486,7 +485,7 @@ public class SpaceOsLoginService : NativeServices.ISpaceOsLoginService
                 }
 
                 // Bad request (validation) and unprocessable entity map to the same UI treatment.
-                if (response.StatusCode == HttpStatusCode.BadRequest || response.StatusCode == HttpStatusCode.UnprocessableEntity)
+                if (response.StatusCode == HttpStatusCode.BadRequest || response.StatusCode == (HttpStatusCode)422)
                 {
                     _log.Warn($"registerWithEmail rejected email: {(int)response.StatusCode}");
                     return "invalid-email";
@@ -511,7 +510,7 @@ public class SpaceOsLoginService : NativeServices.ISpaceOsLoginService
     /// </summary>
     private static void RegisterApplication(string CustomProtocolScheme, string appName)
     {
-        string exePath = System.Environment.ProcessPath;
+        string exePath = System.Reflection.Assembly.GetEntryAssembly().Location;
 
         RegistryKey root = Registry.CurrentUser.CreateSubKey($@"Software\Classes\{CustomProtocolScheme}");
         root.SetValue("", appName, RegistryValueKind.String);
@@ -549,7 +548,7 @@ public class SpaceOsLoginService : NativeServices.ISpaceOsLoginService
                 if (!string.IsNullOrEmpty(displayName)) return displayName;
                 // Fallback: the name the stored license was issued to.
                 var (license, licErr) = await Licensing.GetStoredLicense();
-                if (licErr == Licensing.LicensingError.OK && license != null && !string.IsNullOrEmpty(license.IssuedTo))
+                if (licErr == Licensing.LicensingError.None && license != null && !string.IsNullOrEmpty(license.IssuedTo))
                 {
                     return license.IssuedTo;
                 }
