@@ -23,6 +23,7 @@ namespace NativeCode
             {
                 if (!EventLog.Exists("System")) return false;
                 using var log = new EventLog("System");
+                if (log.Entries.Count == 0) return false;
                 var since = DateTime.Now - SystemEventsWindow;
                 var lines = new List<string>();
                 for (int i = log.Entries.Count - 1; i >= 0 && lines.Count < MaxSystemEvents; i--)
