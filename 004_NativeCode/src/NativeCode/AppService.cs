@@ -234,11 +234,21 @@ public class AppService : IAppService
     {
         // Both the per-user and the all-users Start Menu program folders are searched recursively.
         // A shortcut present in both appears twice.
-        var list = Directory.GetFiles(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "*.lnk",
+        var list = Directory.GetFiles(ProgramsFolder(Environment.SpecialFolder.Programs, Environment.SpecialFolder.ApplicationData), "*.lnk",
             SearchOption.AllDirectories).ToList();
-        list.AddRange(Directory.GetFiles(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms), "*.lnk",
+        list.AddRange(Directory.GetFiles(ProgramsFolder(Environment.SpecialFolder.CommonPrograms, Environment.SpecialFolder.CommonApplicationData), "*.lnk",
             SearchOption.AllDirectories));
         return list;
+    }
+
+    /// <summary>
+    /// Where the platform names no such folder (Mono gives ""), the Start Menu Programs folder below
+    /// the given application data folder, where Windows keeps it.
+    /// </summary>
+    private static string ProgramsFolder(Environment.SpecialFolder programs, Environment.SpecialFolder applicationData)
+    {
+        var folder = Environment.GetFolderPath(programs);
+        return folder != "" ? folder : Path.Combine(Environment.GetFolderPath(applicationData), "Microsoft", "Windows", "Start Menu", "Programs");
     }
 
     /// <summary>
