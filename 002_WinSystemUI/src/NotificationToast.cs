@@ -12,7 +12,6 @@ namespace WinSystemUI
     /// The balloon is anchored to the system tray so it appears near the clock, with the logo as its
     /// icon. After the balloon times out the form closes and tears down the tray icon.
     /// </summary>
-    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     public class NotificationToast : Form
     {
         // Time the balloon tip stays up before it is dismissed.
