@@ -1,0 +1,42 @@
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Threading.Tasks;
+using NativeCode;
+using Xunit;
+
+namespace WinSystemUI.Tests
+{
+    public class WinSystemUITests
+    {
+        [Fact]
+        public async Task JalriraUrlStart_ReachesTheListenerOfTheMapsLoginService_AndFailsWithoutOne()
+        {
+            Assert.False(Program.ForwardArguments(new[] { "jalrira://register" }, 300));
+
+            var script = new TaskCompletionSource<string>();
+            var hostObjects = HostObjects.Create(s => { script.TrySetResult(s); return Task.FromResult("null"); }, new SynchronizationContext());
+            ((SpaceOsLoginService)hostObjects["spaceOsLoginService"]).CreatePipeServer();
+
+            // A registration link without its token: the listener tells the page so.
+            Program.Main(new[] { "jalrira://register?id=1" });
+
+            Assert.Same(script.Task, await Task.WhenAny(script.Task, Task.Delay(10000)));
+            Assert.Equal("RegistrationFailed(\"invalid-link\")", script.Task.Result);
+            Assert.Equal(0, System.Environment.ExitCode);
+        }
+
+        [Fact]
+        public void HostObjectMap_HoldsEveryServiceByItsPageName_EachOneComVisible()
+        {
+            var hostObjects = HostObjects.Create(s => Task.FromResult("null"), new SynchronizationContext());
+
+            Assert.Equal(new[] { "feedbackFormService", "logService", "policyService", "settingsService", "spaceOsLoginService",
+                                 "systemUIManager", "testService", "updateService" }, hostObjects.Keys.OrderBy(k => k));
+            Assert.Same(SystemUIManager.Instance, hostObjects["systemUIManager"]);
+            // AddHostObjectToScript takes only COM-visible objects.
+            Assert.All(hostObjects.Values, o => Assert.True(o.GetType().GetCustomAttribute<ComVisibleAttribute>()?.Value));
+        }
+    }
+}
