@@ -18,6 +18,7 @@ namespace WinSystemUI
         {
             return new Dictionary<string, object>
             {
+                { "appService", new AppService(SystemUIFeatureFlags.RetrieveLauncherShortcuts) },
                 { "settingsService", new SettingsService() },
                 { "logService", new LogService() },
                 { "policyService", new PolicyService() },

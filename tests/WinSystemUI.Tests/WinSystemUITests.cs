@@ -32,7 +32,7 @@ namespace WinSystemUI.Tests
         {
             var hostObjects = HostObjects.Create(s => Task.FromResult("null"), new SynchronizationContext());
 
-            Assert.Equal(new[] { "feedbackFormService", "logService", "policyService", "settingsService", "spaceOsLoginService",
+            Assert.Equal(new[] { "appService", "feedbackFormService", "logService", "policyService", "settingsService", "spaceOsLoginService",
                                  "systemUIManager", "testService", "updateService" }, hostObjects.Keys.OrderBy(k => k));
             Assert.Same(SystemUIManager.Instance, hostObjects["systemUIManager"]);
             // AddHostObjectToScript takes only COM-visible objects.
