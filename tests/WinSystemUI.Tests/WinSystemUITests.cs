@@ -1,3 +1,5 @@
+using System;
+using System.Configuration;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -10,6 +12,17 @@ namespace WinSystemUI.Tests
 {
     public class WinSystemUITests
     {
+        static WinSystemUITests()
+        {
+            // The tests run in the runner's own domain (xunit.runner.json), which reads the
+            // runner's config: point it at the program's settings (Mono keeps the domain's setup
+            // in SetupInformationNoCopy).
+            var setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy", BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(AppDomain.CurrentDomain);
+            setup.ConfigurationFile = typeof(WinSystemUITests).Assembly.Location + ".config";
+            ConfigurationManager.RefreshSection("appSettings");
+        }
+
         [Fact]
         public async Task JalriraUrlStart_ReachesTheListenerOfTheMapsLoginService_AndFailsWithoutOne()
         {
