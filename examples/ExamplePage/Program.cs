@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using NativeCode;
 using Newtonsoft.Json;
 using WinSystemUI;
 
@@ -27,6 +28,8 @@ namespace ExamplePage
         {
             var uiContext = new WindowsFormsSynchronizationContext();
             SynchronizationContext.SetSynchronizationContext(uiContext);
+            // The services forward to the agent through the client the program's start sets up.
+            JalriraNativeUIService.Initialize();
             _hostObjects = HostObjects.Create(RunScript, uiContext);
             Console.WriteLine("host objects: " + string.Join(", ", _hostObjects.Keys));
 
