@@ -39,7 +39,7 @@ namespace WinSystemUI
         /// <summary>
         /// The page's address: the route, in lower case, below the web UI's address in App.config.
         /// </summary>
-        public static Uri PageAddress(Program.RouteEnum route)
+        private static Uri PageAddress(Program.RouteEnum route)
         {
             return new Uri(new Uri(ConfigurationManager.AppSettings["WebUIAddress"]), route.ToString().ToLowerInvariant());
         }
@@ -63,7 +63,7 @@ namespace WinSystemUI
             }
             catch (Exception ex)
             {
-                _log.Error($"The WebView2 runtime could not start; the {_route} window stays empty.", ex);
+                _log.Error($"The web view could not start (no WebView2 runtime?); the {_route} window stays empty.", ex);
             }
         }
 
