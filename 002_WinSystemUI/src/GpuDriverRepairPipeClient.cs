@@ -19,7 +19,7 @@ namespace WinSystemUI
         private static readonly log4net.ILog _log = log4net.LogManager.GetLogger("GpuUpdate");
         public const string PipeName = "SpacedogGpuDriverRepair";
 
-        private const int UiEventTimeoutMs = 500;
+        private const int UiEventTimeoutMs = 1000;
         private const int StatusTimeoutMs = 1000;
         private const int CommandTimeoutMs = 3000;
 

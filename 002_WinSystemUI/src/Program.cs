@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Pipes;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using System.Windows.Forms;
@@ -64,12 +65,43 @@ namespace WinSystemUI
                 case "--toast":
                     Application.Run(new NotificationToast(ArgAt(args, 1), ArgAt(args, 2)));
                     break;
+                case "--gpu-update":
+                    ConfigureLogging();
+                    ShowGpuUpdateWindow(ArgAt(args, 1));
+                    break;
                 default:
                     ConfigureLogging();
                     JalriraNativeUIService.Initialize();
                     Application.Run(new Container(RouteEnum.Main, 800, 600, true, 5));
                     break;
             }
+        }
+
+        /// <summary>
+        /// Opens the GPU driver update popup that Spacedog or the reminder asks for in a WPF
+        /// Application, which ends when its last window closes. WPF only runs on Windows.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void ShowGpuUpdateWindow(string which)
+        {
+            System.Windows.Window window;
+            switch (which)
+            {
+                case "reboot":
+                    window = new GpuUpdateRebootWindow();
+                    break;
+                case "now":
+                    window = new GpuUpdateNowWindow();
+                    break;
+                case "progress":
+                    window = new GpuUpdateProgressWindow();
+                    break;
+                default:
+                    Console.Error.WriteLine($"--gpu-update takes reboot, now or progress, not '{which}'");
+                    Environment.ExitCode = 2;
+                    return;
+            }
+            new System.Windows.Application().Run(window);
         }
 
         private static string ArgAt(string[] args, int index)
