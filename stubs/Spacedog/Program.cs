@@ -13,7 +13,7 @@
 // Usage: mono Spacedog.exe [--result <LastRepairResult>] [--answer Started|NoDriverUpdate|JalriraRunning]
 //                          [--tainted] [--step-ms <ms>]
 // A started repair walks downloading (0..100 %), verifying and installing, one step every
-// --step-ms (300 by default), then goes idle with --result (success by default) as its
+// --step-ms (500 by default), then goes idle with --result (success by default) as its
 // LastRepairResult. --answer NoDriverUpdate leaves the driver as it is, already_up_to_date;
 // --tainted marks every LastRepairResult as tainted.
 using System;
@@ -36,7 +36,7 @@ namespace Spacedog
         private static string _answer = "Started";
         private static string _result = "success";
         private static bool _tainted;
-        private static int _stepMs = 300;
+        private static int _stepMs = 500;
 
         private static bool _inProgress;
         private static string _phase = "idle";
