@@ -38,8 +38,8 @@ namespace NativeCode
         private const string AttachementFileNameConstString = "jalrira_log.zip";
 
         /// <summary>
-        /// This value is never assigned in the code shown here, so unless something sets it, it
-        /// stays 0. UploadTimeoutFor treats 0 as 40 s, and CheckInternetConnection uses it as
+        /// Set by the constructor from the FeedbackFormSendTimeoutInSeconds setting (40 s when it
+        /// is absent). UploadTimeoutFor treats 0 as 40 s, and CheckInternetConnection uses it as
         /// given.
         /// </summary>
         private static int _feedbackFormSendTimeoutInSeconds;
@@ -91,6 +91,25 @@ namespace NativeCode
             ("C:\\ProgramData\\Melvodex\\Spacedog\\last-exit.json", "last-exit.json"),
             ("C:\\ProgramData\\Melvodex\\Spacedog\\livekernelreports.ndjson", "livekernelreports.ndjson")
         };
+
+        public FeedbackFormService()
+        {
+            feedbackFormErrorMessagesEnumToString = new Dictionary<FeedbackFormErrorCodes, string>
+            {
+                { FeedbackFormErrorCodes.Success, "" },
+                { FeedbackFormErrorCodes.NotLoggedIn, "You are not logged in. Please log in and try again." },
+                { FeedbackFormErrorCodes.NoConnection, "No internet connection. Please check your connection and try again." },
+                { FeedbackFormErrorCodes.SocketException, "Could not reach the server. Please try again later." },
+                { FeedbackFormErrorCodes.NoAttachmentFile, "The log files could not be collected." },
+                { FeedbackFormErrorCodes.AttachmentUploadFailed, "Your feedback was sent, but the log files could not be uploaded." },
+                { FeedbackFormErrorCodes.InternalError, "Something went wrong while sending your feedback." },
+                { FeedbackFormErrorCodes.Unknown, "An unknown error occurred. Please try again." },
+            };
+            // The file that log4net writes the WinSystemUI log to.
+            SystemUILogFileNameFullPath = LogManager.GetRepository().GetAppenders().OfType<log4net.Appender.FileAppender>()
+                .Select(a => a.File).FirstOrDefault(f => Path.GetFileName(f).Equals("WinSystemUI.log", StringComparison.OrdinalIgnoreCase));
+            _feedbackFormSendTimeoutInSeconds = int.TryParse(System.Configuration.ConfigurationManager.AppSettings["FeedbackFormSendTimeoutInSeconds"], out var seconds) ? seconds : 40;
+        }
 
         public async Task<bool> IsLoggedin()
         {
