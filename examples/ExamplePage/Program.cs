@@ -23,8 +23,15 @@ namespace ExamplePage
         private static Dictionary<string, object> _hostObjects;
 
         [STAThread]
-        private static void Main()
+        private static void Main(string[] args)
         {
+            // SpaceOsLoginService registers this program for the jalrira: scheme, so the browser
+            // starts it with the sign-in or registration URL: hand it on as WinSystemUI does.
+            if (args.Length > 0)
+            {
+                WinSystemUI.Program.Main(args);
+                return;
+            }
             var uiContext = new WindowsFormsSynchronizationContext();
             SynchronizationContext.SetSynchronizationContext(uiContext);
             _hostObjects = HostObjects.Create(RunScript, uiContext);
