@@ -142,7 +142,7 @@ class Handler(BaseHTTPRequestHandler):
         self.wfile.write(body)
 
     def body(self):
-        return self.rfile.read(int(self.headers.get("Content-Length") or 0))
+        return self.data
 
     def json_body(self):
         try:
@@ -170,7 +170,10 @@ class Handler(BaseHTTPRequestHandler):
 
     def route(self, method):
         if not self.tunnel_host:
+            self.close_connection = True
             return self.reply(400, {"error": "use this stand-in as an https proxy (CONNECT)"})
+        # The whole body is read first, so that the next request on a kept-alive tunnel starts clean.
+        self.data = self.rfile.read(int(self.headers.get("Content-Length") or 0))
         url = urlsplit(self.path)
         path, query = url.path, parse_qs(url.query)
         for m, pattern, fn in ROUTES:
@@ -208,7 +211,6 @@ class Handler(BaseHTTPRequestHandler):
         self.reply(200, {"status": "sent"})
 
     def refused(self, query, *groups):
-        self.body()
         self.reply(403, {"error": "this stand-in issues no licence"})
 
     def login_page(self, query):
@@ -251,8 +253,7 @@ class Handler(BaseHTTPRequestHandler):
         self.reply(200, answer)
 
     def feedback(self, query):
-        claims = self.bearer()
-        data = self.json_body() if claims else None
+        claims, data = self.bearer(), self.json_body()
         if not claims:
             return self.reply(401, {"error": "unauthorized"})
         if not isinstance(data, dict):
