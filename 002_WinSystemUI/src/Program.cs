@@ -65,6 +65,10 @@ namespace WinSystemUI
                 case "--toast":
                     Application.Run(new NotificationToast(ArgAt(args, 1), ArgAt(args, 2)));
                     break;
+                case "--gpu-update" when Array.IndexOf(GpuUpdateWindowNames, ArgAt(args, 1)) < 0:
+                    Console.Error.WriteLine($"--gpu-update takes reboot, now or progress, not '{ArgAt(args, 1)}'");
+                    Environment.ExitCode = 2;
+                    break;
                 case "--gpu-update":
                     ConfigureLogging();
                     ShowGpuUpdateWindow(ArgAt(args, 1));
@@ -76,6 +80,11 @@ namespace WinSystemUI
                     break;
             }
         }
+
+        /// <summary>
+        /// The names that --gpu-update takes, checked in Main, where Mono can run the check.
+        /// </summary>
+        private static readonly string[] GpuUpdateWindowNames = { "reboot", "now", "progress" };
 
         /// <summary>
         /// Opens the GPU driver update popup that Spacedog or the reminder asks for in a WPF
@@ -93,13 +102,9 @@ namespace WinSystemUI
                 case "now":
                     window = new GpuUpdateNowWindow();
                     break;
-                case "progress":
+                default: // "progress"
                     window = new GpuUpdateProgressWindow();
                     break;
-                default:
-                    Console.Error.WriteLine($"--gpu-update takes reboot, now or progress, not '{which}'");
-                    Environment.ExitCode = 2;
-                    return;
             }
             new System.Windows.Application().Run(window);
         }

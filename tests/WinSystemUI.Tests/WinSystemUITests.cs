@@ -41,6 +41,24 @@ namespace WinSystemUI.Tests
         }
 
         [Fact]
+        public void GpuUpdateStart_RefusesAnUnknownOrMissingWindowName_BeforeAnyWpfCall()
+        {
+            try
+            {
+                // Under Mono a call reaching the WPF method would throw FileNotFoundException.
+                Program.Main(new[] { "--gpu-update", "bogus" });
+                Assert.Equal(2, System.Environment.ExitCode);
+                System.Environment.ExitCode = 0;
+                Program.Main(new[] { "--gpu-update" });
+                Assert.Equal(2, System.Environment.ExitCode);
+            }
+            finally
+            {
+                System.Environment.ExitCode = 0;
+            }
+        }
+
+        [Fact]
         public void HostObjectMap_HoldsEveryServiceByItsPageName_EachOneComVisible()
         {
             var hostObjects = HostObjects.Create(s => Task.FromResult("null"), new SynchronizationContext());
