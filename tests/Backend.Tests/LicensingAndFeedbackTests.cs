@@ -1,4 +1,7 @@
+using System;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text.Json;
@@ -72,6 +75,7 @@ public class LicensingTests
 public class FeedbackTests
 {
     private static HttpResponseMessage Ok(string body = "") => new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(body) };
+    private static HttpResponseMessage Ok(byte[] _) => Ok();
 
     [Fact]
     public async Task SendFeedbackProbesThenPostsTheForm()
@@ -101,5 +105,35 @@ public class FeedbackTests
         Assert.Contains("Could not reach the server", await service.SendFeedback("bug", "text", false, false, null));
         env.Answer = _ => Ok("{}");
         Assert.Contains("unknown error", await service.SendFeedback("bug", "text", true, false, null));
+    }
+
+    [Fact]
+    public async Task AttachmentZipHoldsTheProgramsLogOnceBesideTheOtherLogs()
+    {
+        using var env = new TestEnv();
+        env.StoreTokens();
+        // The bundle folder, LocalLow beside the local application data, moved under the test's dir.
+        var dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(env.Dir, "local", "share"));
+        var bundle = Directory.CreateDirectory(Path.Combine(env.Dir, "local", "LocalLow", "Melvodex", "Jalrira")).FullName;
+        File.WriteAllText(Path.Combine(bundle, "Backend.log"), "backend\n");
+        // log4net writes the program's log there, as WinSystemUI.Program.Main sets it up.
+        var appender = new log4net.Appender.FileAppender { File = Path.Combine(bundle, "WinSystemUI.log"), Layout = new log4net.Layout.PatternLayout("%message%newline") };
+        appender.ActivateOptions();
+        log4net.Config.BasicConfigurator.Configure(appender);
+        byte[] zip = null;
+        env.Answer = r => r.Method == HttpMethod.Put ? Ok(zip = r.Content.ReadAsByteArrayAsync().Result) : Ok("{\"attachmentUrl\":\"https://uploads.example/zip\"}");
+        try
+        {
+            Assert.Equal("", await new FeedbackFormService().SendFeedback("bug", "text", true, false, null));
+        }
+        finally
+        {
+            log4net.LogManager.ResetConfiguration();
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+        }
+        var names = new ZipArchive(new MemoryStream(zip)).Entries.Select(e => e.FullName).ToList();
+        Assert.Single(names, "WinSystemUI.log");
+        Assert.Contains("Backend.log", names);
     }
 }

@@ -602,6 +602,11 @@ namespace NativeCode
                     // then for each file, add it to the zip
                     foreach (var filename in filesToProcess)
                     {
+                        // The program's own log goes in once, from the file log4net writes (below).
+                        if (File.Exists(SystemUILogFileNameFullPath) && Path.GetFileName(filename).Equals(Path.GetFileName(SystemUILogFileNameFullPath), StringComparison.OrdinalIgnoreCase))
+                        {
+                            continue;
+                        }
                         // Plain names are joined to bundleRoot. Paths that are already absolute,
                         // from expanded patterns, pass through Path.Combine unchanged.
                         var fullPathFilename = Path.Combine(rootForAdditionalFiles, filename);
