@@ -135,7 +135,10 @@ namespace WinSystemUI
             }
         }
 
-        private static void ConfigureLogging()
+        /// <summary>
+        /// Sends the process's log to LogFilePath, the file the feedback form collects.
+        /// </summary>
+        public static void ConfigureLogging()
         {
             var appender = new FileAppender
             {

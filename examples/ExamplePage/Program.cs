@@ -35,7 +35,8 @@ namespace ExamplePage
             }
             var uiContext = new WindowsFormsSynchronizationContext();
             SynchronizationContext.SetSynchronizationContext(uiContext);
-            // The services forward to the agent through the client the program's start sets up.
+            // The services log and forward to the agent as the program's start sets them up.
+            WinSystemUI.Program.ConfigureLogging();
             JalriraNativeUIService.Initialize();
             _hostObjects = HostObjects.Create(RunScript, uiContext);
             Console.WriteLine("host objects: " + string.Join(", ", _hostObjects.Keys));
