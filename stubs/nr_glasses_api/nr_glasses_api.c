@@ -5,11 +5,14 @@
  *   - NR_GLASSES_STATE names a state file of key=value lines: type=<GlassType number>,
  *     sku=<text>, and one <component>=<version> line per on-device component (mcu, dp, dsp, ...);
  *   - NR_GLASSES_TYPE and NR_GLASSES_SKU override type and sku. No type at all: no glasses.
+ *     They hold for the run: they never reach the state file.
  * NROTAGetNumber reads <bundle>/Firmware/manifest.txt ("name file need_update" lines), counts the
  * components whose version (file name without ".bin" and "_YYYYMMDD") differs from the device's
- * and marks them in the manifest. NROTAStart "flashes" the marked components (all when forced),
- * reporting progress through update_progress over about three seconds, then records the flashed
- * versions in the state file. The state is read again on every call.
+ * and marks them in the manifest, changing only their need fields. NROTAStart "flashes" the
+ * marked components (all when forced), reporting progress through update_progress over about
+ * three seconds, then records the flashed versions in the state file, and glasses flashed from a
+ * bootloader state come back in their family's running state. The rest of the state file stays
+ * as it was. The state is read again on every call.
  */
 #include <ctype.h>
 #include <stdio.h>
@@ -46,7 +49,7 @@ typedef struct { char key[64]; char value[TEXT]; } Pair;
 typedef struct { int count; Pair items[MAX_ITEMS]; } State;
 
 typedef struct { char name[64]; char file[TEXT]; int need; } Component;
-typedef struct { int count; Component items[MAX_ITEMS]; char comments[MAX_ITEMS][TEXT]; int ncomments; } Manifest;
+typedef struct { int count; Component items[MAX_ITEMS]; } Manifest;
 
 static void say(NROTACallback *cb, const char *text)
 {
@@ -100,13 +103,45 @@ static void load_state(State *st)
     if (getenv("NR_GLASSES_SKU")) set(st, "sku", getenv("NR_GLASSES_SKU"));
 }
 
-static void save_state(const State *st)
+/* Writes the changed keys into the state file, each over its own line or added at the end; every
+ * other line, comments and blank ones too, stays as it was. */
+static void save_state(const State *changes)
 {
     const char *path = getenv("NR_GLASSES_STATE");
-    FILE *f = path && *path ? fopen(path, "w") : NULL;
-    if (!f) return;
-    for (int i = 0; i < st->count; i++) fprintf(f, "%s=%s\n", st->items[i].key, st->items[i].value);
-    fclose(f);
+    if (!path || !*path) return;
+    char tmp[2 * TEXT], line[2 * TEXT], copy[2 * TEXT], last = '\n';
+    snprintf(tmp, sizeof tmp, "%s.tmp", path);
+    FILE *in = fopen(path, "r"), *out = fopen(tmp, "w");
+    if (!out) {
+        if (in) fclose(in);
+        return;
+    }
+    int written[MAX_ITEMS] = { 0 };
+    while (in && fgets(line, sizeof line, in)) {
+        snprintf(copy, sizeof copy, "%s", line);
+        char *l = trim(copy), *eq = strchr(l, '=');
+        int i = changes->count;
+        if (*l != '#' && eq) {
+            *eq = 0;
+            char *key = trim(l);
+            for (i = 0; i < changes->count && strcmp(changes->items[i].key, key) != 0; i++) ;
+        }
+        if (i < changes->count) {
+            fprintf(out, "%s=%s\n", changes->items[i].key, changes->items[i].value);
+            written[i] = 1;
+        } else {
+            fputs(line, out);
+        }
+        last = line[strlen(line) - 1];
+    }
+    for (int i = 0; i < changes->count; i++)
+        if (!written[i]) {
+            fprintf(out, "%s%s=%s\n", last != '\n' ? "\n" : "", changes->items[i].key, changes->items[i].value);
+            last = '\n';
+        }
+    if (in) fclose(in);
+    fclose(out);
+    rename(tmp, path);
 }
 
 static int glass_type(const State *st)
@@ -115,9 +150,26 @@ static int glass_type(const State *st)
     return t ? atoi(t) : 0;
 }
 
+/* The GlassType numbering gives each family six values from 1 on; the fifth is its running state
+ * (KERNEL or APP), the third and fourth its bootloader states (ROM or UBOOT_ROM, BOOT or UBOOT),
+ * except in ELLA's block (7-12: reserves and zones) and at ADAPTOR_CORE_PRO_RESERVE2 (63). */
+static int running_type(int type)
+{
+    int state = (type - 1) % 6;
+    return (state == 2 || state == 3) && (type < 7 || type > 12) && type != 63 ? type - state + 4 : type;
+}
+
 static void manifest_path(const NROTAInfo *info, char *out, size_t size)
 {
     snprintf(out, size, "%s/Firmware/manifest.txt", info && info->path ? info->path : "");
+}
+
+/* A manifest line that names a component ("name file need", maybe more), and where its need is. */
+static int component_line(const char *line, Component *c, int *from, int *to)
+{
+    const char *l = line;
+    while (isspace((unsigned char)*l)) l++;
+    return *l != '#' && sscanf(line, "%63s %255s %n%d%n", c->name, c->file, from, &c->need, to) == 3;
 }
 
 static int load_manifest(const char *path, Manifest *m)
@@ -126,29 +178,37 @@ static int load_manifest(const char *path, Manifest *m)
     FILE *f = fopen(path, "r");
     if (!f) return 0;
     char line[2 * TEXT];
-    while (fgets(line, sizeof line, f)) {
-        char *l = trim(line);
-        Component *c = &m->items[m->count];
-        if (*l == 0 || *l == '#') {
-            if (*l && m->ncomments < MAX_ITEMS) snprintf(m->comments[m->ncomments++], TEXT, "%s", l);
-            continue;
-        }
-        if (m->count < MAX_ITEMS && sscanf(l, "%63s %255s %d", c->name, c->file, &c->need) == 3)
+    int from, to;
+    while (fgets(line, sizeof line, f))
+        if (m->count < MAX_ITEMS && component_line(line, &m->items[m->count], &from, &to))
             m->count++;
-    }
     fclose(f);
     return 1;
 }
 
+/* Writes the components' need fields from m into the manifest; every other byte stays. */
 static int save_manifest(const char *path, const Manifest *m)
 {
-    FILE *f = fopen(path, "w");
-    if (!f) return 0;
-    for (int i = 0; i < m->ncomments; i++) fprintf(f, "%s\n", m->comments[i]);
-    for (int i = 0; i < m->count; i++)
-        fprintf(f, "%s %s %d\n", m->items[i].name, m->items[i].file, m->items[i].need);
-    fclose(f);
-    return 1;
+    char tmp[2 * TEXT + 8], line[2 * TEXT];
+    snprintf(tmp, sizeof tmp, "%s.tmp", path);
+    FILE *in = fopen(path, "r"), *out = in ? fopen(tmp, "w") : NULL;
+    if (!out) {
+        if (in) fclose(in);
+        return 0;
+    }
+    Component c;
+    int from, to, k = 0;
+    while (fgets(line, sizeof line, in)) {
+        int named = k < m->count && component_line(line, &c, &from, &to);
+        if (named && c.need != m->items[k].need)
+            fprintf(out, "%.*s%d%s", from, line, m->items[k].need, line + to);
+        else
+            fputs(line, out);
+        k += named;
+    }
+    fclose(in);
+    fclose(out);
+    return rename(tmp, path) == 0;
 }
 
 /* The version a bundle file carries: its name without ".bin" and a trailing "_YYYYMMDD". */
@@ -232,7 +292,7 @@ int NROTAGetNumber(NROTAInfo *info, int *total, int *needed, NROTACallback *cb)
 
 int NROTAStart(NROTAInfo *info, int force, NROTACallback *cb)
 {
-    State st;
+    State st, changes = { 0 };
     Manifest m;
     char path[2 * TEXT], file[3 * TEXT], version[TEXT], line[4 * TEXT];
     const char *key = info && info->key ? info->key : "";
@@ -266,11 +326,16 @@ int NROTAStart(NROTAInfo *info, int force, NROTACallback *cb)
                                     (done * steps + s + 1) * 100 / (selected * steps), key);
         }
         file_version(c->file, version);
-        set(&st, c->name, version);
+        set(&changes, c->name, version);
         c->need = 0;
         done++;
     }
-    save_state(&st);
+    int type = glass_type(&st);
+    if (running_type(type) != type && !getenv("NR_GLASSES_TYPE")) {
+        snprintf(version, sizeof version, "%d", running_type(type));
+        set(&changes, "type", version);
+    }
+    save_state(&changes);
     save_manifest(path, &m);
     if (cb && cb->update_progress)
         cb->update_progress(NR_OTA_STATUS_SUCCESS, 0, NR_OTA_STATUS_SUCCESS, 100, key);
