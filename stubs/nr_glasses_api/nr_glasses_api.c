@@ -84,6 +84,17 @@ static void set(State *st, const char *key, const char *value)
     st->count++;
 }
 
+/* A state line's key, and its value, trimmed and cut apart in place; NULL for a comment or a line
+ * without "=". */
+static char *state_line(char *line, char **value)
+{
+    char *l = trim(line), *eq = strchr(l, '=');
+    if (*l == '#' || !eq) return NULL;
+    *eq = 0;
+    *value = trim(eq + 1);
+    return trim(l);
+}
+
 static void load_state(State *st)
 {
     memset(st, 0, sizeof *st);
@@ -92,10 +103,8 @@ static void load_state(State *st)
     if (f) {
         char line[2 * TEXT];
         while (fgets(line, sizeof line, f)) {
-            char *l = trim(line), *eq = strchr(l, '=');
-            if (*l == '#' || !eq) continue;
-            *eq = 0;
-            set(st, trim(l), trim(eq + 1));
+            char *value, *key = state_line(line, &value);
+            if (key) set(st, key, value);
         }
         fclose(f);
     }
@@ -116,26 +125,21 @@ static void save_state(const State *changes)
         if (in) fclose(in);
         return;
     }
-    int written[MAX_ITEMS] = { 0 };
+    State written = { 0 };
     while (in && fgets(line, sizeof line, in)) {
         snprintf(copy, sizeof copy, "%s", line);
-        char *l = trim(copy), *eq = strchr(l, '=');
-        int i = changes->count;
-        if (*l != '#' && eq) {
-            *eq = 0;
-            char *key = trim(l);
-            for (i = 0; i < changes->count && strcmp(changes->items[i].key, key) != 0; i++) ;
-        }
-        if (i < changes->count) {
-            fprintf(out, "%s=%s\n", changes->items[i].key, changes->items[i].value);
-            written[i] = 1;
+        char *value, *key = state_line(copy, &value);
+        const char *now = key ? get(changes, key) : NULL;
+        if (now) {
+            fprintf(out, "%s=%s\n", key, now);
+            set(&written, key, now);
         } else {
             fputs(line, out);
         }
         last = line[strlen(line) - 1];
     }
     for (int i = 0; i < changes->count; i++)
-        if (!written[i]) {
+        if (!get(&written, changes->items[i].key)) {
             fprintf(out, "%s%s=%s\n", last != '\n' ? "\n" : "", changes->items[i].key, changes->items[i].value);
             last = '\n';
         }
