@@ -136,7 +136,7 @@ static void save_state(const State *changes)
         } else {
             fputs(line, out);
         }
-        last = line[strlen(line) - 1];
+        last = now ? '\n' : line[strlen(line) - 1];
     }
     for (int i = 0; i < changes->count; i++)
         if (!get(&written, changes->items[i].key)) {
