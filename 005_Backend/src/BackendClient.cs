@@ -73,13 +73,14 @@ namespace Backend
             }
 
             /// <summary>
-            /// Throws on a null domain, because EndsWith is called on it.
+            /// An allowed name or a subdomain of one passes. Throws on a null domain, because
+            /// EndsWith is called on it.
             /// </summary>
             private static bool validateDomain(string domain)
             {
                 foreach (var allowd in allowedDomains)
                 {
-                    if (domain.EndsWith(allowd)) return true;
+                    if (domain == allowd || domain.EndsWith("." + allowd)) return true;
                 }
                 return false;
             }
@@ -885,6 +886,7 @@ namespace Backend
                 _log.Debug("Sending update check request");
 
                 var (response, err) = await BackendClient.SendAuthenticatedApiRequest(path, request);
+                using var disposedResponse = response;
                 if (err != null)
                 {
                     // Reference-equal to the constant, so this matches only the not-logged-in

@@ -126,7 +126,7 @@ public class SpaceOsAuthentication
                 _log.Error("No authorization code received in callback");
                 throw new Exception("No authorization code received");
             }
-            else if(authCode.Contains(";"))
+            else if(authCode.Contains(","))
             {
                 _log.Error("Multiple authorization codes received in callback");
                 throw new Exception("Multiple authorization codes received");
@@ -163,14 +163,13 @@ public class SpaceOsAuthentication
          */
         private async Task<TokenResponse> exchangeAuthCodeForTokens(string authCode)
         {
-            // The form body is built by plain concatenation with no encoding; values holding "&",
-            // "=" or "+" would change the request.
+            // Each value is form-encoded, so "&", "=" or "+" in it stay part of the value.
             var url = $"https://{this.authClientConfig.BackendConfig.AuthServerDomain}/oauth2/token";
             var requestBody = "grant_type=authorization_code" +
-                "&code=" + authCode +
-                "&client_id=" + this.authClientConfig.BackendConfig.ClientId +
-                "&code_verifier=" + this.codeVerifier +
-                "&redirect_uri=" + this.authClientConfig.BackendConfig.LoginPageUrl;
+                "&code=" + HttpUtility.UrlEncode(authCode) +
+                "&client_id=" + HttpUtility.UrlEncode(this.authClientConfig.BackendConfig.ClientId) +
+                "&code_verifier=" + HttpUtility.UrlEncode(this.codeVerifier) +
+                "&redirect_uri=" + HttpUtility.UrlEncode(this.authClientConfig.BackendConfig.LoginPageUrl);
 
             var result = await postAuthServerRequest(url, requestBody);
             var tokens = JsonSerializer.Deserialize<TokenResponse>(result);
@@ -191,8 +190,8 @@ public class SpaceOsAuthentication
         {
             var url = $"https://{this.authClientConfig.BackendConfig.AuthServerDomain}/oauth2/token";
             var requestBody = "grant_type=refresh_token" +
-                "&refresh_token=" + oldTokens.RefreshToken +
-                "&client_id=" + this.authClientConfig.BackendConfig.ClientId;
+                "&refresh_token=" + HttpUtility.UrlEncode(oldTokens.RefreshToken) +
+                "&client_id=" + HttpUtility.UrlEncode(this.authClientConfig.BackendConfig.ClientId);
 
             var result = await postAuthServerRequest(url, requestBody);
             var refreshResponse = JsonSerializer.Deserialize<TokenResponse>(result);
@@ -233,7 +232,9 @@ public class SpaceOsAuthentication
                 
                 // A new HttpClient with a 5 second timeout is made per call; a timeout shows up as
                 // a cancellation exception and is rewrapped below.
-                using var httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+                using var httpClient = TestHooks.HttpHandlerOverride != null
+                    ? new HttpClient(TestHooks.HttpHandlerOverride, disposeHandler: false) { Timeout = TimeSpan.FromSeconds(5) }
+                    : new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
                 var result = await httpClient.SendAsync(request);
 
                 var resultString = await result.Content.ReadAsStringAsync();

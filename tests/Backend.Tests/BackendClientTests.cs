@@ -1,5 +1,7 @@
 using System.IO;
+using System.Net;
 using System.Net.Http;
+using System.Text.Json;
 using System.Threading.Tasks;
 using Backend;
 using Xunit;
@@ -12,6 +14,7 @@ public class BackendClientTests
     {
         Assert.True(TestEnv.Config().ValidateValues());
         Assert.False(TestEnv.Config(apiDomain: "api.elsewhere.example").ValidateValues());
+        Assert.False(TestEnv.Config(apiDomain: "api.notproduct-cloud.example").ValidateValues());
         Assert.False(TestEnv.Config(loginPageUrl: "https://login.elsewhere.example/v1/login").ValidateValues());
         Assert.False(TestEnv.Config(loginPageUrl: "not a url").ValidateValues());
         Assert.False(TestEnv.Config(clientId: "").ValidateValues());
@@ -80,10 +83,27 @@ public class AuthClientTests
     }
 
     [Fact]
+    public async Task LoginCallbackExchangesItsCodeForStoredTokens()
+    {
+        using var env = new TestEnv();
+        var (access, id, _) = TestEnv.Tokens();
+        env.Answer = _ => new HttpResponseMessage(HttpStatusCode.OK)
+        {
+            Content = new StringContent(JsonSerializer.Serialize(new { access_token = access, refresh_token = "refresh-1", id_token = id })),
+        };
+        var profile = await Client().ProcessLoginCallback("jalrira://login?code=a%2Bb%2Fc%3D");
+        Assert.Equal("Ada Lovelace", profile.Name);
+        Assert.Equal("https://auth.cloud.product-cloud.example/oauth2/token", env.Requests[0].RequestUri.ToString());
+        Assert.Contains("&code=a%2bb%2fc%3d&", env.Bodies[0]);
+        Assert.Equal(access, await Client().GetAccessToken());
+    }
+
+    [Fact]
     public async Task ExpiringTokenIsRefreshedAndAFailedRefreshMeansLoggedOut()
     {
-        // The sign-in server is a closed port on this machine, so the refresh fails.
-        using var env = new TestEnv(authServerDomain: "localhost:1");
+        // The sign-in server refuses the refresh.
+        using var env = new TestEnv();
+        env.Answer = _ => new HttpResponseMessage(HttpStatusCode.BadRequest);
         env.StoreTokens(expiresIn: 300);
         Assert.NotNull(await Client().GetAccessToken(minValidityPeriodSec: 60));
         Assert.Null(await Client().GetAccessToken(minValidityPeriodSec: 600));

@@ -44,6 +44,14 @@ public sealed class TestEnv : IDisposable
     /// <summary>Stores tokens as a finished sign-in leaves them; the access token expires in expiresIn seconds.</summary>
     public void StoreTokens(long expiresIn = 3600, string aud = ClientId)
     {
+        var (access, id, exp) = Tokens(expiresIn, aud);
+        var store = JsonSerializer.Serialize(new { AccessToken = access, RefreshToken = "refresh-1", IdToken = id, AccessTokenExpirationTime = exp });
+        Assert(SecuredDataStorage.SavePrivateData("Melvodex", "to-data.bin", store) == null);
+    }
+
+    /// <summary>An access and an id token for Ada Lovelace, as the sign-in server issues them.</summary>
+    public static (string access, string id, long exp) Tokens(long expiresIn = 3600, string aud = ClientId)
+    {
         long exp = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + expiresIn;
         var access = Jwt(new { aud, exp, sub = "user-1" });
         var id = Jwt(new Dictionary<string, object>
@@ -51,8 +59,7 @@ public sealed class TestEnv : IDisposable
             ["aud"] = aud, ["exp"] = exp, ["given_name"] = "Ada", ["family_name"] = "Lovelace",
             ["email"] = "ada@example.com", ["https://www.melvodex.com/claims/id"] = "user-1",
         });
-        var store = JsonSerializer.Serialize(new { AccessToken = access, RefreshToken = "refresh-1", IdToken = id, AccessTokenExpirationTime = exp });
-        Assert(SecuredDataStorage.SavePrivateData("Melvodex", "to-data.bin", store) == null);
+        return (access, id, exp);
     }
 
     public static string Jwt(object claims) => new JsonWebTokenHandler().CreateToken(JsonSerializer.Serialize(claims));
