@@ -139,13 +139,9 @@ public sealed class UpdaterOptions
                     o.ProbeFwVersion = true;
                     break;
                 case "--bundle":
-                    // A missing value makes RequireValue return null. This maps it to "", which
-                    // the default-bundle step below then replaces with the parent of the exe dir.
                     o.BundleDir = RequireValue(args, ref i, a) ?? "";
                     break;
                 case "--expect-model":
-                    // A trailing value flag with no value leaves the option null. Parsing still
-                    // succeeds because RequireValue does not advance i.
                     o.ExpectModel = RequireValue(args, ref i, a);
                     break;
                 case "--device-mcu":
@@ -180,6 +176,9 @@ public sealed class UpdaterOptions
             // consumed.
             i++;
         }
+        // A trailing value flag with no value: RequireValue stepped i past the end.
+        if (i > args.Length)
+            return null;
 
         // Default bundle dir: one level above the exe dir.
         if (string.IsNullOrEmpty(o.BundleDir))
@@ -206,13 +205,15 @@ public sealed class UpdaterOptions
     }
 
     /// <summary>
-    /// On success, moves i onto the value so the loop's i++ skips past it.
+    /// On success, moves i onto the value so the loop's i++ skips past it. On failure, moves i to
+    /// the end, so the loop ends past it and Parse returns null.
     /// </summary>
     private static string? RequireValue(string[] args, ref int i, string flag)
     {
         if (i + 1 >= args.Length)
         {
             Console.Error.WriteLine(flag + " requires a value.");
+            i = args.Length;
             return null;
         }
         return args[++i];

@@ -143,12 +143,14 @@ internal static class NativeMethods
     internal delegate int NRGetCurrentGlassType(string key);
 
     /// <summary>
-    /// The byte array is marshalled from the length of the managed array, not from length, so
-    /// native writes beyond it are not visible.
+    /// The native buffer is marshalled as length bytes (SizeParamIndex points at length).
     /// </summary>
-    internal delegate int NRWriteCb(int fd, short inter, byte[] data, uint length);
+    internal delegate int NRWriteCb(int fd, short inter, [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 3)] byte[] data, uint length);
 
-    internal delegate int NRReadCb(int fd, short inter, byte[] data, uint length, int timeout_milliseconds);
+    /// <summary>
+    /// Like NRWriteCb's buffer, and [In, Out] copies what the handler fills back to the native buffer.
+    /// </summary>
+    internal delegate int NRReadCb(int fd, short inter, [In, Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 3)] byte[] data, uint length, int timeout_milliseconds);
 }
 
 /// <summary>
