@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
 using System.Text;
@@ -46,6 +47,14 @@ public class CommunicationTests
         // A reply type the bindings don't name is not taken for any response.
         served = ServeOnce(pipe, "{\"Type\":\"Jalrira.Core.Communication.Response+Unknown\",\"Body\":{}}");
         await Assert.ThrowsAsync<InvalidOperationException>(() => client.SendAsync(new OpenLayoutEditorRequest()));
+        await served;
+
+        // Services that pass the same bindings each take them, and their replies bind.
+        var bindings = new Dictionary<string, Type> { { "NativeCodeTests.Accepted", typeof(Response.SuccessResponse) } };
+        new CommunicationService(pipe, bindings);
+        var bound = new CommunicationService(pipe, bindings);
+        served = ServeOnce(pipe, "{\"Type\":\"NativeCodeTests.Accepted\",\"Body\":{}}");
+        Assert.IsType<Response.SuccessResponse>(await bound.SendAsync(new OpenLayoutEditorRequest()));
         await served;
     }
 }

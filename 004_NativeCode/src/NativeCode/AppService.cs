@@ -200,13 +200,13 @@ public class AppService : IAppService
 
         // ExtractAssociatedIcon only works for file paths, which is why the File.Exists check
         // above comes first.
-        var icon = Icon.ExtractAssociatedIcon(shortcutTarget);
+        using var icon = Icon.ExtractAssociatedIcon(shortcutTarget);
         if (icon is null)
         {
             return string.Empty;
         }
 
-        Bitmap bitmap = icon.ToBitmap();
+        using Bitmap bitmap = icon.ToBitmap();
 
         _log.Info("Saving icon to: " + newPath);
         bitmap.Save(newPath, System.Drawing.Imaging.ImageFormat.Png);

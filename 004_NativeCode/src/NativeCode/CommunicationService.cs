@@ -23,14 +23,19 @@ namespace NativeCode
             { "Jalrira.Core.Communication.Response+ErrorResponse", typeof(Response.ErrorResponse) }
         };
 
+        private static readonly object _bindingsLock = new();
+
         public CommunicationService(string servicePipe, Dictionary<string, Type> serviceBindings = null)
         {
             if (serviceBindings != null)
             {
                 // Bindings passed in are merged into the shared static map, so they also apply to
-                // clients created later. If a key is already present, ToDictionary throws.
-                _defaultBindings = _defaultBindings.Concat(serviceBindings)
-                    .ToDictionary(x => x.Key, x => x.Value);
+                // clients created later. A key already present keeps its type.
+                lock (_bindingsLock)
+                {
+                    _defaultBindings = _defaultBindings.Concat(serviceBindings.Where(x => !_defaultBindings.ContainsKey(x.Key)))
+                        .ToDictionary(x => x.Key, x => x.Value);
+                }
             }
             _client = new PipeClient(servicePipe, new JsonPipePayloadFormatter(_defaultBindings));
         }

@@ -622,9 +622,16 @@ namespace NativeCode
                             // The log is copied before it is zipped, because the source may be
                             // held open for writing by the process that logs to it. The entry
                             // keeps the original file name, not the .bak name.
-                            File.Copy(fullPathFilename, tempCopyFilename, true);
-                            archive.CreateEntryFromFile(tempCopyFilename, Path.GetFileName(filename));
-                            File.Delete(tempCopyFilename);
+                            try
+                            {
+                                File.Copy(fullPathFilename, tempCopyFilename, true);
+                                archive.CreateEntryFromFile(tempCopyFilename, Path.GetFileName(filename));
+                                File.Delete(tempCopyFilename);
+                            }
+                            catch (Exception e)
+                            {
+                                _log.Info("Failed to add " + fullPathFilename + ": " + e.Message);
+                            }
                         }
                         else
                         {
@@ -899,9 +906,9 @@ namespace NativeCode
         /// <returns>TRUE on success.</returns>
         private bool CreateZipFromDirectory(string sourceDirectory, string destinationZipFilePath)
         {
-            // In practice this reports whether the last file attempted was added. An empty session
+            // Reports whether any file was added; a file that fails is skipped. An empty session
             // folder returns false, so that session is dropped.
-            bool allFilesCopied = false; // Track if all files are copied successfully
+            bool allFilesCopied = false;
             try
             {
                 // Remove any existing zip at the destination
@@ -934,12 +941,10 @@ namespace NativeCode
                         catch (IOException ioEx)
                         {
                             _log.Info($"Skipping file {sourceFile} due to an IO exception: {ioEx.Message}");
-                            allFilesCopied = false;
                         }
                         catch (UnauthorizedAccessException unauthEx)
                         {
                             _log.Info($"Skipping file {sourceFile} due to an unauthorized access exception: {unauthEx.Message}");
-                            allFilesCopied = false;
                         }
                     }
                 }
@@ -1034,7 +1039,7 @@ namespace NativeCode
                 {
                     // The image is decoded only to detect its format. The original bytes are saved
                     // unchanged, and formats not in the table get ".img".
-                    var image = System.Drawing.Image.FromStream(ms);
+                    using var image = System.Drawing.Image.FromStream(ms);
                     fileExtension = image.RawFormat.ToString().ToLower() switch
                     {
                         "jpeg" => ".jpg",

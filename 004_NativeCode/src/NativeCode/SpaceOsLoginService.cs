@@ -303,8 +303,11 @@ public class SpaceOsLoginService : NativeServices.ISpaceOsLoginService
         // client, which also receives the reason code.
         try
         {
-            // JSON-encode the reason so it lands in the script as a safe string literal.
-            jSCaller.CallJSAsync($"RegistrationFailed({JsonSerializer.Serialize(reason)})");
+            // JSON-encode the reason so it lands in the script as a safe string literal. The script
+            // runs later on the UI thread, so its failure is logged when the call completes.
+            jSCaller.CallJSAsync($"RegistrationFailed({JsonSerializer.Serialize(reason)})").ContinueWith(
+                t => _log.Warn("Failed to notify React of registration failure: " + t.Exception.GetBaseException().Message),
+                TaskContinuationOptions.OnlyOnFaulted);
         }
         catch (Exception ex)
         {
@@ -512,11 +515,11 @@ public class SpaceOsLoginService : NativeServices.ISpaceOsLoginService
     {
         string exePath = System.Reflection.Assembly.GetEntryAssembly().Location;
 
-        RegistryKey root = Registry.CurrentUser.CreateSubKey($@"Software\Classes\{CustomProtocolScheme}");
+        using RegistryKey root = Registry.CurrentUser.CreateSubKey($@"Software\Classes\{CustomProtocolScheme}");
         root.SetValue("", appName, RegistryValueKind.String);
         root.SetValue("URL Protocol", "", RegistryValueKind.String);
-        root.CreateSubKey("Application").SetValue("ApplicationName", appName, RegistryValueKind.String);
-        root.CreateSubKey(@"shell\open\command").SetValue("", $"\"{exePath}\" \"%1\"", RegistryValueKind.String);
+        using (var application = root.CreateSubKey("Application")) application.SetValue("ApplicationName", appName, RegistryValueKind.String);
+        using (var command = root.CreateSubKey(@"shell\open\command")) command.SetValue("", $"\"{exePath}\" \"%1\"", RegistryValueKind.String);
     }
 
     /// <summary>
@@ -603,6 +606,10 @@ public class SpaceOsLoginService : NativeServices.ISpaceOsLoginService
             catch
             {
 
+            }
+            finally
+            {
+                process.Dispose();
             }
         }
         return false;
