@@ -89,6 +89,7 @@ namespace WinSystemUI
 
         private static bool IsJalriraRunning()
         {
+            bool running = false;
             foreach (var p in Process.GetProcesses())
             {
                 string name = p.ProcessName;
@@ -96,14 +97,14 @@ namespace WinSystemUI
                 // Process is disposed.
                 p.Dispose();
                 // Matches a process named exactly Jalrira, or any name starting with jalrira-,
-                // case-insensitively.
+                // case-insensitively. The loop goes on, so every Process is disposed.
                 if (name.Equals("Jalrira", StringComparison.OrdinalIgnoreCase) ||
                     name.StartsWith("jalrira-", StringComparison.OrdinalIgnoreCase))
                 {
-                    return true;
+                    running = true;
                 }
             }
-            return false;
+            return running;
         }
 
         private void CloseButton_Click(object sender, RoutedEventArgs e)

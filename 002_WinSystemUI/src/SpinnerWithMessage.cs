@@ -61,8 +61,11 @@ namespace WinSystemUI
             // A 10-degree step every 50 ms gives one full turn every 36 ticks, or 1.8 seconds. The
             // modulo keeps the angle between 0 and 350.
             spinnerAngle = (spinnerAngle + 10) % 360;  // Increment angle, create smooth rotation
-            // The start angle is drawn into the bitmap itself, so each tick needs a new image.
+            // The start angle is drawn into the bitmap itself, so each tick needs a new image; the
+            // one it replaces is released.
+            var previousImage = spinnerPictureBox.Image;
             spinnerPictureBox.Image = CreateSpinnerImage(48, 48);
+            previousImage?.Dispose();
             spinnerPictureBox.Refresh();  // A redraw is necessary for rotation animation
         }
 
@@ -93,6 +96,15 @@ namespace WinSystemUI
             }
 
             return image;
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                spinnerTimer.Dispose();
+            }
+            base.Dispose(disposing);
         }
 
         private void OnResize(object? sender, EventArgs e)

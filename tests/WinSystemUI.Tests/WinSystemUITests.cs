@@ -41,6 +41,21 @@ namespace WinSystemUI.Tests
         }
 
         [Fact]
+        public void Splash_TurnsItsSpinner_ReleasingEachFrameItReplaces()
+        {
+            using var splash = new Splash("Starting...");
+            var picture = splash.Controls.OfType<SpinnerWithMessage>().Single().Controls.OfType<System.Windows.Forms.PictureBox>().Single();
+            var first = picture.Image;
+            splash.Show();
+            for (var until = DateTime.Now.AddSeconds(5); picture.Image == first && DateTime.Now < until; Thread.Sleep(10))
+            {
+                System.Windows.Forms.Application.DoEvents();
+            }
+            Assert.NotSame(first, picture.Image);
+            Assert.Throws<ArgumentException>(() => first.Width);
+        }
+
+        [Fact]
         public void GpuUpdateStart_RefusesAnUnknownOrMissingWindowName_BeforeAnyWpfCall()
         {
             try
