@@ -27,6 +27,7 @@ namespace InteractiveDesktopWallpaperFramework
         private readonly PerformanceCounter cpuCounter;
         private readonly PerformanceCounter memoryCounter;
         private bool isMonitoring;
+        private int monitoringRun;
         private int configuredMaxFPS = DEFAULT_MAX_FPS;
 
         public event EventHandler<PerformanceProfile> OnProfileChanged;
@@ -75,14 +76,14 @@ namespace InteractiveDesktopWallpaperFramework
                 DotCount = CalculateOptimalDotCount(systemLoad),
                 UpdateInterval = CalculateOptimalUpdateInterval(systemLoad),
                 EnableEffects = systemLoad <= MEDIUM_LOAD_THRESHOLD,
-                TargetFPS = CalculateOptimalFPS(systemLoad)
+                TargetFPS = Math.Min(CalculateOptimalFPS(systemLoad), configuredMaxFPS)
             };
         }
 
         private float GetSystemLoad()
         {
             // Any counter or native-call failure yields 0.5, which lands in the 0.3..0.5 tier:
-            // 3448 dots, 397 ms, effects on, 45 FPS.
+            // 3448 dots, 397 ms, effects on, 45 FPS (before the configured cap).
             try
             {
                 float cpuUsage = 0f;
@@ -140,8 +141,7 @@ namespace InteractiveDesktopWallpaperFramework
         }
 
         /// <summary>
-        /// The returned value ignores configuredMaxFPS, so SetMaxFPS and the constructor argument
-        /// do not cap TargetFPS here.
+        /// The returned value ignores configuredMaxFPS; GetAdaptiveProfile caps TargetFPS with it.
         /// </summary>
         private int CalculateOptimalFPS(float systemLoad)
         {
@@ -188,7 +188,8 @@ namespace InteractiveDesktopWallpaperFramework
             if (!isMonitoring)
             {
                 isMonitoring = true;
-                Task.Run(() => MonitorSystemLoad());
+                int run = ++monitoringRun;
+                Task.Run(() => MonitorSystemLoad(run));
             }
         }
 
@@ -202,9 +203,10 @@ namespace InteractiveDesktopWallpaperFramework
         /// thread-pool thread. Handlers that touch Windows Forms controls must marshal back to the
         /// UI thread.
         /// </summary>
-        private async Task MonitorSystemLoad()
+        private async Task MonitorSystemLoad(int run)
         {
-            while (isMonitoring)
+            // A loop from an earlier start ends once a newer one has begun.
+            while (isMonitoring && run == monitoringRun)
             {
                 var profile = GetAdaptiveProfile();
                 OnProfileChanged?.Invoke(this, profile);

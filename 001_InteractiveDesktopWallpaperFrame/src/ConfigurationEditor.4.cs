@@ -28,10 +28,10 @@ namespace InteractiveDesktopWallpaperFramework
                     if (currentConfig.overlayResponsiveness != null)
                     {
                         // The track bar holds integers, so the value is scaled by 100 and
-                        // truncated. For example, 0.457 gives 45, while the label still shows
-                        // "0.46".
+                        // rounded, as the label is. For example, 0.29 gives 29, and 0.457 gives
+                        // 46 with the label showing "0.46".
                         double responsiveness = (double)currentConfig.overlayResponsiveness;
-                        controls.ResponsivenessTrackBar.Value = (int)(responsiveness * 100);
+                        controls.ResponsivenessTrackBar.Value = (int)Math.Round(responsiveness * 100);
                         controls.ResponsivenessValueLabel.Text = responsiveness.ToString("F2");
                     }
                     if (currentConfig.dotSpacing != null)

@@ -68,7 +68,11 @@ namespace InteractiveDesktopWallpaperFramework
                     using (var stream = new FileStream(iconPath, FileMode.Open, FileAccess.Read))
                     using (var bitmap = new Bitmap(stream))
                     {
-                        this.Icon = Icon.FromHandle(bitmap.GetHicon());
+                        // The form keeps a copy, so the handle GetHicon made can be destroyed.
+                        var iconHandle = bitmap.GetHicon();
+                        using (var icon = Icon.FromHandle(iconHandle))
+                            this.Icon = (Icon)icon.Clone();
+                        DestroyIcon(iconHandle);
                     }
                 }
             }
@@ -82,6 +86,9 @@ namespace InteractiveDesktopWallpaperFramework
             this.ResumeLayout(false);
         }
         
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr handle);
+
         private void SetupAutoSave()
         {
             // Windows Forms Timer: Tick is raised on the UI thread, so handlers may touch controls
@@ -492,12 +499,15 @@ namespace InteractiveDesktopWallpaperFramework
                     "Reset Configuration", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
                 if (result == DialogResult.Yes)
                 {
-                    // Reset goes through the same LoadCurrentConfiguration path as Reload, but it
-                    // does not call wallpaper.ReloadConfiguration.
-                    LoadCurrentConfiguration();
-                    // Clearing the flag stops auto-save from writing the values that have just
-                    // been discarded.
-                    hasUnsavedChanges = false;
+                    // The settings tabs are built again, so every control holds its default value,
+                    // and the flag has auto-save write them.
+                    var settingsTabs = Controls.OfType<TabControl>().Single();
+                    var defaultTabs = CreateModernTabControl();
+                    Controls.Remove(settingsTabs);
+                    settingsTabs.Dispose();
+                    Controls.Add(defaultTabs);
+                    StoreControlReferences(defaultTabs);
+                    hasUnsavedChanges = true;
                     UpdateStatus("Configuration reset to defaults", InfoColor);
                 }
             };

@@ -90,10 +90,33 @@ namespace Wallpaper.Tests
         }
 
         [Fact]
+        public void ResetPutsEveryValueBackToTheDefaultsForTheNextSave()
+        {
+            using (var editor = Open(new JObject()))
+                Click(editor, "Apply Changes");
+            var defaults = File.ReadAllText(path);
+            using (var editor = Open(new JObject { ["overlayResponsiveness"] = 0.29, ["maxFPS"] = 40, ["cpuOnlyMode"] = true }))
+            using (var answer = new System.Windows.Forms.Timer { Interval = 50 })
+            {
+                // Answers the confirmation Yes, as the user does.
+                answer.Tick += (s, e) => Application.OpenForms.Cast<Form>()
+                    .Where(f => f.Text == "Reset Configuration").ToList().ForEach(f => f.DialogResult = DialogResult.Yes);
+                answer.Start();
+                Click(editor, "Reset");
+                Assert.Equal("Configuration reset to defaults", Status(editor));
+                Click(editor, "Apply Changes");
+            }
+            Assert.Equal(Settings(defaults), Settings(File.ReadAllText(path)));
+        }
+
+        private static IEnumerable<string> Settings(string json) =>
+            JObject.Parse(json).Properties().Select(p => p.ToString()).OrderBy(p => p);
+
+        [Fact]
         public void AProfileComesBackInOneTierAndMonitoringRaisesIt()
         {
             var tiers = new[] { (500, 1000, false, 15), (1974, 694, false, 30), (3448, 397, true, 45), (4968, 100, true, 60) };
-            var manager = new AdaptiveResourceManager();
+            var manager = new AdaptiveResourceManager(60);
             var profile = manager.GetAdaptiveProfile();
             Assert.Contains((profile.DotCount, profile.UpdateInterval, profile.EnableEffects, profile.TargetFPS), tiers);
 
