@@ -233,8 +233,9 @@ public class SpaceOsAuthentication
                 // A new HttpClient with a 5 second timeout is made per call; a timeout shows up as
                 // a cancellation exception and is rewrapped below.
                 using var httpClient = TestHooks.HttpHandlerOverride != null
-                    ? new HttpClient(TestHooks.HttpHandlerOverride, disposeHandler: false) { Timeout = TimeSpan.FromSeconds(5) }
-                    : new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+                    ? new HttpClient(TestHooks.HttpHandlerOverride, disposeHandler: false)
+                    : new HttpClient();
+                httpClient.Timeout = TimeSpan.FromSeconds(5);
                 var result = await httpClient.SendAsync(request);
 
                 var resultString = await result.Content.ReadAsStringAsync();
