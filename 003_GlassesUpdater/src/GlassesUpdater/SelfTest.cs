@@ -78,23 +78,23 @@ public static class SelfTest
 
         // The two halves must agree: a resolved model has to file back under the family
         // its own device id names.
-        foreach (var (type, industryName, _) in
+        foreach (var (type, model, _) in
                  ModelCases.Where(c => c.Expected is not null))
         {
-            var families = GlassModel.FamiliesForModel(industryName!);
+            var families = GlassModel.FamiliesForModel(model!);
             var ownFamily = GlassTypeHelper.ToFamily(type);
 
             if (ownFamily is not null && families.Contains(ownFamily))
             {
                 passed++;
                 Log.Info(
-                    $"PASS  '{industryName}' <- families [{string.Join(", ", families)}]");
+                    $"PASS  '{model}' <- families [{string.Join(", ", families)}]");
             }
             else
             {
                 failed++;
                 Log.Error(
-                    $"FAIL  '{industryName}' resolves to families [{string.Join(", ", families)}], " +
+                    $"FAIL  '{model}' resolves to families [{string.Join(", ", families)}], " +
                     $"which does not include '{ownFamily ?? "<null>"}'");
             }
         }
