@@ -299,7 +299,7 @@ public sealed class UpdateRunner
             }
             // The device version is compared against the bundle file name. Equal versions and
             // downgrades both count as refusals, because only a strict Upgrade passes.
-            var cmp = FirmwareVersion.Compare(dev!, c.FileName);
+            var cmp = FirmwareVersion.Compare(dev, c.FileName);
             if (cmp != FirmwareVersion.Comparison.Upgrade)
             {
                 Log.Error($"Version guard REFUSED for '{c.Name}': device='{dev}' " +
