@@ -35,7 +35,7 @@ namespace NativeCode
             BackendConfig = BackendClient.GetBackendConfig()
         });
 
-        private const string AttachementFileNameConstString = "jalrira_log.zip";
+        private const string AttachmentFileName = "jalrira_log.zip";
 
         /// <summary>
         /// Set by the constructor from the FeedbackFormSendTimeoutInSeconds setting (40 s when it
@@ -259,7 +259,7 @@ namespace NativeCode
                 // jalrira_log.zip. Without an attachment, numOfParts stays 0 and the name stays
                 // "".
                 content.numOfParts = 1;
-                content.attachmentFileName = AttachementFileNameConstString;
+                content.attachmentFileName = AttachmentFileName;
             }
 
             string jsonBody = JsonSerializer.Serialize<FeedbackFormContent>(content);
@@ -504,7 +504,7 @@ namespace NativeCode
 
             // The zip is always staged locally first, under %LocalLow% (bundleRoot), then uploaded
             // via an S3 presigned URL.
-            var fileToUpload = Path.Combine(bundleRoot, AttachementFileNameConstString);
+            var fileToUpload = Path.Combine(bundleRoot, AttachmentFileName);
 
             try
             {
@@ -785,7 +785,7 @@ namespace NativeCode
         /// Writes a <c>feedback.meta.json</c> at the root of the bundle describing the performance-matching
         /// session, every bundled session, the collection time, and any crash files present at collection.
         /// </summary>
-        private string WriteBundleManifest(string exePath, List<(string sessionPath, string entryName)> bundledSessions)
+        private string WriteBundleManifest(string bundleRoot, List<(string sessionPath, string entryName)> bundledSessions)
         {
             try
             {
@@ -806,7 +806,7 @@ namespace NativeCode
                 {
                     // The pattern "crash.*" is broader than the bundled "crash.*.log", so the
                     // manifest may list crash files that the archive does not contain.
-                    var crash = Directory.GetFiles(exePath, "crash.*");
+                    var crash = Directory.GetFiles(bundleRoot, "crash.*");
                     foreach (var c in crash) crashFiles.Add(Path.GetFileName(c));
                 }
                 catch (Exception e)
@@ -826,7 +826,7 @@ namespace NativeCode
 
                 // The manifest is staged inside the bundle folder. PrepareFileToUpload deletes it
                 // once it has been embedded.
-                var manifestPath = Path.Combine(exePath, "feedback.meta.json");
+                var manifestPath = Path.Combine(bundleRoot, "feedback.meta.json");
                 File.WriteAllText(manifestPath, JsonSerializer.Serialize(manifest, new JsonSerializerOptions { WriteIndented = true }));
                 _log.Info($"Wrote bundle manifest with {sessionsManifest.Count} session(s) and {crashFiles.Count} crash file(s)");
                 return manifestPath;
@@ -867,10 +867,10 @@ namespace NativeCode
         }
 
         // this function will zip the session folder 
-        private string ZipSessionFolder(string sessionFolder, string outputZipFilePath, string prefix)
+        private string ZipSessionFolder(string sessionFolder, string outputFolder, string prefix)
         {
             // create zip file for a file transfer
-            string zipFilePath = Path.Combine(outputZipFilePath, prefix + "_sessionToUpload.zip");
+            string zipFilePath = Path.Combine(outputFolder, prefix + "_sessionToUpload.zip");
 
             _log.Info("Starting to zip folder: " + sessionFolder + " to " + zipFilePath);
             try
@@ -908,7 +908,7 @@ namespace NativeCode
         {
             // Reports whether any file was added; a file that fails is skipped. An empty session
             // folder returns false, so that session is dropped.
-            bool allFilesCopied = false;
+            bool anyFileAdded = false;
             try
             {
                 // Remove any existing zip at the destination
@@ -936,7 +936,7 @@ namespace NativeCode
                         {
                             string relativePath = sourceFile.Substring(tempDirectory.Length + 1);
                             archive.CreateEntryFromFile(sourceFile, relativePath);
-                            allFilesCopied = true;
+                            anyFileAdded = true;
                         }
                         catch (IOException ioEx)
                         {
@@ -956,10 +956,10 @@ namespace NativeCode
             catch (Exception ex)
             {
                 _log.Info("Error creating zip file: " + destinationZipFilePath + ". Exception: " + ex.Message);
-                allFilesCopied = false;
+                anyFileAdded = false;
             }
 
-            return allFilesCopied;
+            return anyFileAdded;
         }
 
         private void CopyDirectory(string sourceDirectory, string destinationDirectory)
