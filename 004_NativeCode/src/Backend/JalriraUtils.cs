@@ -16,7 +16,7 @@ namespace Backend
         public static string GetHostInfo()
         {
             string cpuName = string.Empty;
-            ulong totalMemoryKB = 0;
+            ulong totalMemoryBytes = 0;
             string result = string.Empty;
 
             // On any WMI failure this logs the error and returns an empty string, not a partial
@@ -42,7 +42,7 @@ namespace Backend
                     {
                         // Only the first Win32_ComputerSystem entry is read. If no entry is
                         // returned, the total stays 0 and the text reads "0GB RAM".
-                        totalMemoryKB = Convert.ToUInt64(obj["TotalPhysicalMemory"]);
+                        totalMemoryBytes = Convert.ToUInt64(obj["TotalPhysicalMemory"]);
                         break;
                     }
                 }
@@ -51,7 +51,7 @@ namespace Backend
                 // The divisions turn the raw value into a whole number and truncate it. For
                 // example, 17179869184 / 1024 / 1024 = 16384, and 16384 / 1000 = 16, so the text
                 // reads "16GB RAM".
-                int totalMemoryGBInt = (int)(totalMemoryKB / 1024 / 1024 / 1000);
+                int totalMemoryGBInt = (int)(totalMemoryBytes / 1024 / 1024 / 1000);
                 result = $"{cpuName}, {totalMemoryGBInt}GB RAM";
             }
             catch (Exception ex)
