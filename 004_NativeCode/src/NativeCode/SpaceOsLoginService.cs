@@ -31,7 +31,7 @@ public class SpaceOsLoginService : NativeServices.ISpaceOsLoginService
     private const string SERVICE_PIPE = "JalriraLoginPipe";
     public const string ArgsPipeName = "WinFormsLoginApp";
     public const string customProtocolScheme = "jalrira";
-    private readonly SpaceOsJsCaller jSCaller;
+    private readonly SpaceOsJsCaller jsCaller;
     private readonly AuthClient authClient;
     private bool _pipeServerRunning;
     /// <summary>
@@ -53,7 +53,7 @@ public class SpaceOsLoginService : NativeServices.ISpaceOsLoginService
             CustomProtocolScheme = customProtocolScheme,
             BackendConfig = BackendClient.GetBackendConfig()
         });
-        jSCaller = new SpaceOsJsCaller(executeScriptAsyncMethod, uiContext);
+        jsCaller = new SpaceOsJsCaller(executeScriptAsyncMethod, uiContext);
 
         // Re-registers the URL scheme on every construction, pointing it at the current executable
         // path.
@@ -192,7 +192,7 @@ public class SpaceOsLoginService : NativeServices.ISpaceOsLoginService
             _log.Debug("Calling JS function LoginCompleted");
             // JSON-serializing the name makes it a quoted JS string literal, so quotes in a name
             // cannot break the script.
-            var response = await jSCaller.CallJSAsync($"LoginCompleted({JsonSerializer.Serialize(userProfile.Name)})");
+            await jsCaller.CallJSAsync($"LoginCompleted({JsonSerializer.Serialize(userProfile.Name)})");
             _client.Send(new NativeServices.Communication.LoginIsOver { IsLoginSuccessful = true });
         }
     }
@@ -284,7 +284,7 @@ public class SpaceOsLoginService : NativeServices.ISpaceOsLoginService
 
                 // Falls back to the userId when no name is saved in the email profile.
                 var displayName = EmailProfile.GetDisplayName() ?? parsed.UserId;
-                await jSCaller.CallJSAsync($"LoginCompleted({JsonSerializer.Serialize(displayName)})");
+                await jsCaller.CallJSAsync($"LoginCompleted({JsonSerializer.Serialize(displayName)})");
                 _client.Send(new NativeServices.Communication.LoginIsOver { IsLoginSuccessful = true });
             }
         }
@@ -305,7 +305,7 @@ public class SpaceOsLoginService : NativeServices.ISpaceOsLoginService
         {
             // JSON-encode the reason so it lands in the script as a safe string literal. The script
             // runs later on the UI thread, so its failure is logged when the call completes.
-            jSCaller.CallJSAsync($"RegistrationFailed({JsonSerializer.Serialize(reason)})").ContinueWith(
+            jsCaller.CallJSAsync($"RegistrationFailed({JsonSerializer.Serialize(reason)})").ContinueWith(
                 t => _log.Warn("Failed to notify React of registration failure: " + t.Exception.GetBaseException().Message),
                 TaskContinuationOptions.OnlyOnFaulted);
         }
