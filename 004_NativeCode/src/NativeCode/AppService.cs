@@ -91,14 +91,13 @@ public class AppService : IAppService
             {
                 _log.Error("Error processing shortcut ", ex);
             }
-            var appShortcut = new AppShortcut
+            return new AppShortcut
             {
                 Name = name,
                 Target = target,
                 IconPath = iconPath,
                 Arguments = arguments
             };
-            return appShortcut;
         }).Where(shortcut => shortcut != null).ToList();
 
         // Store apps come after the desktop shortcuts, so desktop entries keep their order at the

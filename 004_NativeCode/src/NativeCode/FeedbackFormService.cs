@@ -860,8 +860,7 @@ namespace NativeCode
             Array.Sort(sessionFolders, (a, b) => Directory.GetCreationTime(b).CompareTo(Directory.GetCreationTime(a)));
             var result = sessionFolders.Take(count).ToList();
 
-            var log = _log;
-            log.Debug($"GetLatestSessionFolders returning {result.Count} folders: {string.Join(", ", result.Select(Path.GetFileName))}");
+            _log.Debug($"GetLatestSessionFolders returning {result.Count} folders: {string.Join(", ", result.Select(Path.GetFileName))}");
 
             return result;
         }

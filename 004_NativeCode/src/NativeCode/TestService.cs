@@ -28,8 +28,7 @@ public class TestService : NativeServices.ITestService
     /// </summary>
     public int[] GetNumbers()
     {
-        int[] numbers = new int[] { 1, 2, 3, 4, 5, 6, 7 };
-        return numbers;
+        return new int[] { 1, 2, 3, 4, 5, 6, 7 };
     }
 
 }
