@@ -78,9 +78,9 @@ namespace Backend
             /// </summary>
             private static bool validateDomain(string domain)
             {
-                foreach (var allowd in allowedDomains)
+                foreach (var allowed in allowedDomains)
                 {
-                    if (domain == allowd || domain.EndsWith("." + allowd)) return true;
+                    if (domain == allowed || domain.EndsWith("." + allowed)) return true;
                 }
                 return false;
             }

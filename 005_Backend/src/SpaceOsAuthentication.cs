@@ -207,7 +207,7 @@ public class SpaceOsAuthentication
                 refreshResponse.refresh_token = oldTokens.RefreshToken;
             }
 
-            var refhreshedTokens = new TokensStore
+            var refreshedTokens = new TokensStore
             {
                 AccessToken = refreshResponse.access_token,
                 RefreshToken = refreshResponse.refresh_token ?? oldTokens.RefreshToken,
@@ -216,8 +216,8 @@ public class SpaceOsAuthentication
             };
             // The refreshed set replaces the stored file right away, so a crash after this point
             // still leaves working tokens on disk.
-            saveTokensToSecureStorage(refhreshedTokens);
-            return refhreshedTokens;
+            saveTokensToSecureStorage(refreshedTokens);
+            return refreshedTokens;
         }
 
         /**
