@@ -152,7 +152,7 @@ namespace Backend
         private static HttpClient _backendHttpClient;
         private static readonly object _httpClientLock = new object();
 
-        private const string BackendConfigConfigKey = "Software\\Melvodex\\Config\\Backend";
+        private const string BackendConfigKey = "Software\\Melvodex\\Config\\Backend";
 
         // Auth mode: how the client authenticates to the backend. "bearer" (default)
         // drives the OAuth access token path; "license" sends the Melvodex license key
@@ -510,7 +510,7 @@ namespace Backend
             _log.Debug("Reading backend configuration from registry");
             // Works on a copy so that Patch never changes defaultConfig.
             BackendConfig cfg = new BackendConfig(defaultConfig);
-            using (RegistryKey regKey = Registry.CurrentUser.OpenSubKey(BackendConfigConfigKey))
+            using (RegistryKey regKey = Registry.CurrentUser.OpenSubKey(BackendConfigKey))
             {
                 if (regKey == null)
                 {

@@ -33,8 +33,8 @@ namespace Backend
             path = Regex.Replace(path, userPathRegex, "\\Users\\***\\");
             
             // Mask drive letters (e.g., C:\ -> ***\)
-            var partsRegex = @"[A-Za-z]:\\";
-            return Regex.Replace(path, partsRegex, "***\\");
+            var driveLetterRegex = @"[A-Za-z]:\\";
+            return Regex.Replace(path, driveLetterRegex, "***\\");
         }
         
         private static string ResolveDir(string dirName)

@@ -100,12 +100,12 @@ public class SpaceOsAuthentication
             var url = this.authClientConfig.BackendConfig.LoginPageUrl + "?challenge=" + this.codeChallenge +  "&source=" + this.authClientConfig.CustomProtocolScheme;
             _log.Debug($"Generated login URL with challenge: {MaskSensitiveInfo(this.codeChallenge)}");
             
-            var process = new ProcessStartInfo
+            var startInfo = new ProcessStartInfo
             {
                 FileName = url,
                 UseShellExecute = true
             };
-            Process.Start(process);
+            Process.Start(startInfo);
             _log.Info("Login page opened in browser");
         }
 
