@@ -667,9 +667,7 @@ namespace Backend
 
                 _log.Info($"{request.Method} {fullApiPath} (env={GetBackendConfig().EnvName}, auth={tokenType})");
                 // The caller owns the returned response and must dispose it.
-                var response = await BackendClientHttpClient.SendAsync(request);
-
-                return (response, null);
+                return (await BackendClientHttpClient.SendAsync(request), null);
             }
             catch (HttpRequestException httpEx)
             {
@@ -723,8 +721,7 @@ namespace Backend
                 // The request is disposed after sending, which also disposes the caller's content.
                 using (request)
                 {
-                    var response = await BackendClientHttpClient.SendAsync(request);
-                    return (response, null);
+                    return (await BackendClientHttpClient.SendAsync(request), null);
                 }
             }
             catch (HttpRequestException httpEx)
